@@ -109,7 +109,7 @@ internal static class BrinorexTheme
 
 internal sealed class UninstallWindow : Form
 {
-    private const string RegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelbeDor";
+    private const string RegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BRINOREX-MAX-Desktop";
     /// <summary>
     /// Separators are trimmed so later name and path comparisons see the folder name at the end.
     /// </summary>
@@ -267,7 +267,7 @@ internal sealed class UninstallWindow : Form
             }
             var manifest = JsonSerializer.Deserialize<InstallManifest>(File.ReadAllText(manifestPath))
                 ?? throw new InvalidDataException("Манифест установки повреждён.");
-            if (!string.Equals(manifest.Product, "VelbeDor", StringComparison.Ordinal))
+            if (!string.Equals(manifest.Product, "BRINOREX MAX Desktop", StringComparison.Ordinal))
             {
                 throw new InvalidDataException("Некорректный идентификатор продукта в манифесте.");
             }
@@ -369,12 +369,7 @@ internal sealed class UninstallWindow : Form
                 }
                 try
                 {
-                    Type? shellType = Type.GetTypeFromProgID("WScript.Shell");
-                    if (shellType is null)
-                    {
-                        continue;
-                    }
-                    dynamic? shell = Activator.CreateInstance(shellType);
+                    dynamic? shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
                     dynamic shortcutObject = shell!.CreateShortcut(shortcut);
                     if (string.Equals(Path.GetFullPath((string)shortcutObject.TargetPath), Path.GetFullPath(appFile),
                         StringComparison.OrdinalIgnoreCase))

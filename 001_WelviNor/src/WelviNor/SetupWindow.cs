@@ -414,7 +414,7 @@ internal sealed class SetupWindow : Form
     {
         // Shortcuts are created through the WScript.Shell COM object with late binding. Creation
         // throws if that ProgID is not registered.
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("WScript.Shell недоступен."))!;
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(path);
         // If the chosen icon file is not in the package, the shortcut falls back to the exe's
         // first icon.

@@ -211,7 +211,7 @@ internal static class UpdateService
         // header is absent or wrong.
         if (response.Content.Headers.ContentLength > maxBytes)
             throw new InvalidDataException("Манифест превышает лимит размера.");
-        await using var stream = await response.Content.ReadAsStreamAsync();
+        using var stream = await response.Content.ReadAsStreamAsync();
         using var result = new MemoryStream();
         byte[] buffer = new byte[16 * 1024];
         int read;
@@ -262,8 +262,8 @@ internal static class UpdateService
         // written; a missing header falls through to the counted check.
         if (response.Content.Headers.ContentLength is { } contentLength && contentLength != expectedBytes)
             throw new InvalidDataException("Размер файла не совпадает с подписанным манифестом.");
-        await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var local = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true);
+        using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var local = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         byte[] buffer = new byte[128 * 1024];
         long total = 0;
