@@ -23,7 +23,8 @@ public sealed class UpdateServerFixture : IDisposable
     {
         string certificate = Path.Combine(Gui.NewFolder(), "update-server.pem");
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" serve 0 \"{Root}\" \"{certificate}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        string listening = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The update server did not start.");
+        string listening = process.StandardOutput.ReadLine() ?? "";
+        if (!listening.StartsWith("Listening on ")) throw new InvalidOperationException("The update server did not start: " + listening);
         Run("cert-sync", $"--user \"{certificate}\"");
         Environment.SetEnvironmentVariable("https_proxy", "http://" + listening.Substring("Listening on ".Length));
     }
