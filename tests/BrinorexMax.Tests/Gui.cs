@@ -58,6 +58,29 @@ public static class Gui
         return shown;
     }
 
+    /// <summary>
+    /// Starts a program's Main with these arguments and, once its first window is shown, hands it
+    /// to whileOpen and closes it, which ends Main.
+    /// </summary>
+    public static void RunProgram(Assembly program, string[] args, Action<Form> whileOpen)
+    {
+        Exception? failure = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var window = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Visible);
+            if (window == null) return;
+            timer.Stop();
+            try { whileOpen(window); }
+            catch (Exception exception) { failure = exception; }
+            finally { window.Close(); }
+        };
+        timer.Start();
+        var main = program.EntryPoint!;
+        main.Invoke(null, main.GetParameters().Length == 0 ? null : new object[] { args });
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
     /// <summary>A folder of the test's own under the test HOME.</summary>
     public static string NewFolder()
     {

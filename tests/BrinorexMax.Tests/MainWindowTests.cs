@@ -35,9 +35,11 @@ public sealed class MainWindowTests
     public void Window_opens_with_the_toggle_showing_the_stored_preference()
     {
         UpdatePreferences.SetAutomaticChecksEnabled(false);
-        using var window = Open();
-        Assert.Equal("BRINOREX MAX", window.Text);
-        Assert.False(MenuItem(window, "Проверять обновления автоматически").Checked);
+        RunProgram(typeof(MainWindow).Assembly, new string[0], window =>
+        {
+            Assert.Equal("BRINOREX MAX", window.Text);
+            Assert.False(MenuItem((MainWindow)window, "Проверять обновления автоматически").Checked);
+        });
     }
 
     [Fact]

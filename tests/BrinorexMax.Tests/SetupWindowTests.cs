@@ -47,14 +47,17 @@ public sealed class SetupWindowTests
     }
 
     [Fact]
-    public void Plain_start_opens_in_install_mode_on_the_default_folder_with_four_icons()
+    public void Plain_start_opens_in_install_mode_on_the_default_folder_with_four_icons_and_uninstall_opens_its_window()
     {
-        using var window = new SetupWindow();
-        window.Show();
-        Assert.Equal(@"C:\BRINOREX DIGITAL\BRINOREX MAX", Find<TextBox>(window).Text);
-        Assert.Contains(All(window), control => control is Button && control.Text == "Установить BRINOREX MAX");
-        Assert.Equal(4, All(window).OfType<RadioButton>().Count());
-        Assert.Equal(4, All(window).OfType<PictureBox>().Count(picture => picture.Image != null));
+        RunProgram(typeof(SetupWindow).Assembly, new string[0], window =>
+        {
+            Assert.IsType<SetupWindow>(window);
+            Assert.Equal(@"C:\BRINOREX DIGITAL\BRINOREX MAX", Find<TextBox>(window).Text);
+            Assert.Contains(All(window), control => control is Button && control.Text == "Установить BRINOREX MAX");
+            Assert.Equal(4, All(window).OfType<RadioButton>().Count());
+            Assert.Equal(4, All(window).OfType<PictureBox>().Count(picture => picture.Image != null));
+        });
+        RunProgram(typeof(SetupWindow).Assembly, new[] { "--uninstall" }, window => Assert.IsType<UninstallWindow>(window));
     }
 
     [Fact]
