@@ -29,14 +29,9 @@ public sealed class PssRsa : RSA
 
     protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
     {
+        if (hashAlgorithm != HashAlgorithmName.SHA256) throw new CryptographicException("Only SHA-256 is supported.");
         using var sha256 = SHA256.Create();
-        return hashAlgorithm == HashAlgorithmName.SHA256 ? sha256.ComputeHash(data, offset, count) : throw new CryptographicException("Only SHA-256 is supported.");
-    }
-
-    protected override byte[] HashData(IO.Stream data, HashAlgorithmName hashAlgorithm)
-    {
-        using var sha256 = SHA256.Create();
-        return hashAlgorithm == HashAlgorithmName.SHA256 ? sha256.ComputeHash(data) : throw new CryptographicException("Only SHA-256 is supported.");
+        return sha256.ComputeHash(data, offset, count);
     }
 
     public override bool VerifyHash(byte[] hash, byte[] signature, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)

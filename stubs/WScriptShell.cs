@@ -21,10 +21,11 @@ public sealed class WshShortcut
         this.path = path;
         if (!File.Exists(path)) return;
         var values = File.ReadAllLines(path).Select(line => line.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => pair[1]);
-        TargetPath = values.TryGetValue(nameof(TargetPath), out var target) ? target : "";
-        WorkingDirectory = values.TryGetValue(nameof(WorkingDirectory), out var directory) ? directory : "";
-        IconLocation = values.TryGetValue(nameof(IconLocation), out var icon) ? icon : "";
-        Description = values.TryGetValue(nameof(Description), out var description) ? description : "";
+        string Read(string name) => values.TryGetValue(name, out var value) ? value : "";
+        TargetPath = Read(nameof(TargetPath));
+        WorkingDirectory = Read(nameof(WorkingDirectory));
+        IconLocation = Read(nameof(IconLocation));
+        Description = Read(nameof(Description));
     }
 
     public string TargetPath { get; set; } = "";
