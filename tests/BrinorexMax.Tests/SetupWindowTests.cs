@@ -21,7 +21,7 @@ public sealed class SetupWindowTests
     /// install button, answering its message boxes. The Start-menu shortcut lands in the working
     /// folder, which is set to startMenu.
     /// </summary>
-    internal static List<string> RunSetup(string destination, string icon, string startMenu, params string[] answers)
+    internal static List<string> RunSetup(string? destination, string icon, string startMenu, params string[] answers)
     {
         Environment.CurrentDirectory = startMenu;
         using var window = new SetupWindow();
@@ -104,7 +104,7 @@ public sealed class SetupWindowTests
             Assert.Equal(path, Find<TextBox>(window).Text);
             Assert.Contains(All(window), control => control is Button && control.Text == "Обновить BRINOREX MAX");
         }
-        var shown = RunSetup(null!, "Classic", startMenu, "Yes", "OK");
+        var shown = RunSetup(null, "Classic", startMenu, "Yes", "OK");
 
         Assert.Equal(2, shown.Count);
         Assert.StartsWith("Обновление: Уже найдена установка", shown[0]);
