@@ -60,6 +60,31 @@ public sealed class SetupWindowTests
         RunProgram(typeof(SetupWindow).Assembly, new[] { "--uninstall" }, window => Assert.IsType<UninstallWindow>(window));
     }
 
+    /// <summary>Starts a copy of the setup exe in an AppDomain whose base is the copy's folder.</summary>
+    public sealed class LoneRunner : MarshalByRefObject
+    {
+        public string Run(string setup)
+        {
+            string title = "";
+            RunProgram(Assembly.LoadFrom(setup), new string[0], window => title = window.Text);
+            return title;
+        }
+    }
+
+    [Fact]
+    public void Setup_exe_copied_alone_into_an_empty_folder_opens_its_window()
+    {
+        string setup = Path.Combine(NewFolder(), "BRINOREX-MAX-Setup.exe");
+        File.Copy(typeof(SetupWindow).Assembly.Location, setup);
+        var domain = AppDomain.CreateDomain("lone setup", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(setup) + "/" });
+        try
+        {
+            var runner = (LoneRunner)domain.CreateInstanceFromAndUnwrap(typeof(LoneRunner).Assembly.Location, typeof(LoneRunner).FullName!);
+            Assert.StartsWith("BRINOREX MAX", runner.Run(setup));
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
     [Fact]
     public void Fresh_install_extracts_the_package_records_it_and_makes_both_shortcuts()
     {
