@@ -81,6 +81,17 @@ public static class Gui
         if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
+    /// <summary>
+    /// Creates a TRunner in an AppDomain whose base is baseFolder, as a program started from that
+    /// folder has, hands it to run, and unloads the domain.
+    /// </summary>
+    public static TResult InDomain<TRunner, TResult>(string baseFolder, Func<TRunner, TResult> run) where TRunner : MarshalByRefObject
+    {
+        var domain = AppDomain.CreateDomain(typeof(TRunner).Name, null, new AppDomainSetup { ApplicationBase = baseFolder + "/" });
+        try { return run((TRunner)domain.CreateInstanceFromAndUnwrap(typeof(TRunner).Assembly.Location, typeof(TRunner).FullName!)); }
+        finally { AppDomain.Unload(domain); }
+    }
+
     /// <summary>A folder of the test's own under the test HOME.</summary>
     public static string NewFolder()
     {

@@ -76,13 +76,7 @@ public sealed class SetupWindowTests
     {
         string setup = Path.Combine(NewFolder(), "BRINOREX-MAX-Setup.exe");
         File.Copy(typeof(SetupWindow).Assembly.Location, setup);
-        var domain = AppDomain.CreateDomain("lone setup", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(setup) + "/" });
-        try
-        {
-            var runner = (LoneRunner)domain.CreateInstanceFromAndUnwrap(typeof(LoneRunner).Assembly.Location, typeof(LoneRunner).FullName!);
-            Assert.StartsWith("BRINOREX MAX", runner.Run(setup));
-        }
-        finally { AppDomain.Unload(domain); }
+        Assert.StartsWith("BRINOREX MAX", InDomain(Path.GetDirectoryName(setup)!, (LoneRunner runner) => runner.Run(setup)));
     }
 
     [Fact]

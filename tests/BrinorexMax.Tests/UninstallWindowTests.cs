@@ -42,16 +42,8 @@ public sealed class UninstallWindowTests
         }
     }
 
-    private string[] Uninstall(bool removeData, bool removeOther, params string[] answers)
-    {
-        var domain = AppDomain.CreateDomain("uninstall", null, new AppDomainSetup { ApplicationBase = folder + "/" });
-        try
-        {
-            var runner = (Runner)domain.CreateInstanceFromAndUnwrap(typeof(Runner).Assembly.Location, typeof(Runner).FullName!);
-            return runner.Run(removeData, removeOther, answers);
-        }
-        finally { AppDomain.Unload(domain); }
-    }
+    private string[] Uninstall(bool removeData, bool removeOther, params string[] answers) =>
+        InDomain(folder, (Runner runner) => runner.Run(removeData, removeOther, answers));
 
     private string[] Shortcuts => new[] { Path.Combine(startMenu, "BRINOREX MAX.lnk"), Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Desktop", "BRINOREX MAX.lnk") };
     private IEnumerable<string> PackageFiles => SetupWindowTests.PackageHashes().Keys.Select(name => Path.Combine(folder, name));
