@@ -114,6 +114,9 @@ internal static class UpdateService
                 status.Text = "Обновление доступно — отложено";
                 return;
             }
+            // The user asked for this download, so its failures are reported even when an
+            // automatic check offered it.
+            automatic = false;
             string updateDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NORTHWIND LABS", "Updates", "BRINOREX MAX");
             Directory.CreateDirectory(updateDirectory);
             string setupFile = Path.Combine(updateDirectory, $"BRINOREX-MAX-Setup-v{latest}.exe");
