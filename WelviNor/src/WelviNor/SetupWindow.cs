@@ -33,7 +33,7 @@ internal sealed class SetupWindow : Form
     private readonly string? existingInstall;
     private int selectedVariant;
     private readonly TextBox destination = new() { Dock = DockStyle.Fill, Text = DefaultDestination };
-    private readonly RadioButton[] variantButtons = new RadioButton[4];
+    private readonly RadioButton[] variantButtons = new RadioButton[IconVariants.Length];
     private readonly CheckBox desktop = new() { Text = "Создать ярлык на рабочем столе", Checked = true, AutoSize = true };
     private readonly Label state = new() { Text = "Установка для текущего пользователя; нужны права записи в выбранную папку", AutoSize = true, ForeColor = BrinorexTheme.Muted };
     private readonly Button install = new() { Text = "Установить BRINOREX MAX", Width = 210, Height = 42 };
@@ -74,14 +74,14 @@ internal sealed class SetupWindow : Form
         pathPanel.Controls.Add(destination, 0, 0); pathPanel.Controls.Add(browse, 1, 0);
         root.Controls.Add(pathPanel, 0, 3);
         root.Controls.Add(new Label { Text = existingInstall != null ? "Обнаружена действующая установка. При обновлении сохраняются прежний путь и data." : "Новая установка: выбери диск или базовую папку — добавится BRINOREX DIGITAL\\BRINOREX MAX.", Dock = DockStyle.Fill, ForeColor = BrinorexTheme.Muted, Font = new Font("Segoe UI", 9) }, 0, 4);
-        var iconsArea = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2 };
+        var iconsArea = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = IconVariants.Length, RowCount = 2 };
         iconsArea.ColumnStyles.Clear();
-        for (int i = 0; i < 4; i++) iconsArea.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
+        for (int i = 0; i < IconVariants.Length; i++) iconsArea.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
         iconsArea.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
         iconsArea.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         var iconTitle = new Label { Text = "Иконка ярлыка (выбери по изображению):", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
         iconsArea.Controls.Add(iconTitle, 0, 0);
-        iconsArea.SetColumnSpan(iconTitle, 4);
+        iconsArea.SetColumnSpan(iconTitle, IconVariants.Length);
         for (int i = 0; i < IconVariants.Length; i++)
         {
             // The loop variable is copied so each handler keeps its own index.
