@@ -109,7 +109,7 @@ internal static class BrinorexTheme
 
 internal sealed class UninstallWindow : Form
 {
-    private const string RegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BRINOREX-MAX-Desktop";
+    private const string ProductKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BRINOREX-MAX-Desktop";
     /// <summary>
     /// Separators are trimmed so later name and path comparisons see the folder name at the end.
     /// </summary>
@@ -383,14 +383,14 @@ internal sealed class UninstallWindow : Form
                 }
             }
 
-            using RegistryKey? registry = Registry.CurrentUser.OpenSubKey(RegistryKey);
+            using RegistryKey? registry = Registry.CurrentUser.OpenSubKey(ProductKey);
             string? installLocation = registry?.GetValue("InstallLocation") as string;
             // The uninstall entry is removed only when it names this folder, so a second
             // installation elsewhere keeps its registration.
             if (!string.IsNullOrWhiteSpace(installLocation) && string.Equals(Path.GetFullPath(installLocation).TrimEnd('\\'),
                 Path.GetFullPath(folder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
-                Registry.CurrentUser.DeleteSubKey(RegistryKey, false);
+                Registry.CurrentUser.DeleteSubKey(ProductKey, false);
             }
 
             File.Delete(manifestPath);
