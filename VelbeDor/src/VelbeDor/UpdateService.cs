@@ -200,8 +200,7 @@ internal static class UpdateService
             AllowAutoRedirect = false,
             UseCookies = false
         };
-        var client = new HttpClient(handler) { Timeout = timeout };
-        return client;
+        return new HttpClient(handler) { Timeout = timeout };
     }
 
     private static async Task<byte[]> DownloadCappedAsync(HttpClient http, Uri url, long maxBytes)
